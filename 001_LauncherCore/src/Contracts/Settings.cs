@@ -89,4 +89,8 @@ public sealed record PublisherSettings
     public string PublisherPassword { get; init; } = "SET-BEFORE-PRODUCTION";
     public int ParallelUploads { get; init; } = 4;
     public long MinimumLauncherBuild { get; init; } = 1;
+    /// <summary>Game server host written into the connection document.</summary>
+    public string PublicHost { get; init; } = "game-server.example";
+    /// <summary>LAN host that the launcher probes when the public one does not answer.</summary>
+    public string? LanFallbackHost { get; init; } = "192.168.2.176";
 }

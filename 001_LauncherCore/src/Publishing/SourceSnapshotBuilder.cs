@@ -62,7 +62,7 @@ public static partial class SourceSnapshotBuilder
         var connection = new ConnectionDocument
         {
             SchemaVersion = 1,
-            PublicHost = "game-server.example", LanFallbackHost = "192.168.2.176",
+            PublicHost = settings.PublicHost, LanFallbackHost = settings.LanFallbackHost,
             GamePort = server.DefaultPort, SecondaryGamePort = server.UdpPort, QueryPort = server.DefaultPort,
             JoinPassword = server.JoinPassword
         };

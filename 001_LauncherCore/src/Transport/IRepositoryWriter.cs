@@ -1,21 +1,14 @@
 namespace Launcher.Core.Transport;
 
 /// <summary>
-/// Reader for whole objects; implementations resume from an existing smaller local fragment.
-/// </summary>
-public interface IRepositoryReader
-{
-    /// <summary>Lädt ein Repositoryobjekt lokal herunter; ein vorhandenes kleineres Fragment wird mit der Protokoll-API fortgesetzt.</summary>
-    Task DownloadAsync(string remotePath, string localPartPath, long? expectedSize, IProgress<TransferProgress>? progress = null, CancellationToken cancellationToken = default);
-}
-
-/// <summary>
 /// Write operations on the repository; remote paths are relative to the repository root.
+/// Publisher side; also a reader, so uploads can be read back.
 /// </summary>
-public interface IRepositoryWriter
+public interface IRepositoryWriter : IRepositoryReader
 {
     Task EnsureDirectoryAsync(string remoteDirectory, CancellationToken cancellationToken = default);
     /// <summary>
+    /// Atomic upload: readers see either the old file or the whole new one, never a partial write.
     /// The file at remotePath appears only complete; intermediate state lives under a temporary
     /// name.
     /// </summary>
@@ -24,6 +17,9 @@ public interface IRepositoryWriter
     Task DeleteAsync(string remotePath, CancellationToken cancellationToken = default);
     /// <summary>Löscht ein bereits geleertes Repository-Verzeichnis.</summary>
     Task RemoveDirectoryAsync(string remoteDirectory, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Also offered separately, so callers can stage a file and switch names later.
+    /// </summary>
     Task RenameAsync(string fromRemotePath, string toRemotePath, CancellationToken cancellationToken = default);
 }
 

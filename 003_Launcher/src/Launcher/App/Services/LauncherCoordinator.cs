@@ -326,7 +326,7 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
         CancellationToken cancellationToken)
     {
         // A pack that is already current needs no download.
-        if (verification?.Health == InstallationHealth.Ready)
+        if (verification?.Health == InstallationHealth.Complete)
         {
             return 0;
         }
@@ -370,7 +370,7 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
         var health = state.InstalledPackVersion is null
             ? InstallationHealth.NotInstalled
             : string.Equals(state.InstalledPackVersion, manifest.PackVersion, StringComparison.Ordinal)
-                ? InstallationHealth.Ready
+                ? InstallationHealth.Complete
                 : InstallationHealth.UpdateRequired;
         return new VerificationResult(health, Array.Empty<VerificationDifference>());
     }
@@ -511,14 +511,14 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
             current.State.InstalledPackVersion,
             current.State.ManagedPaths,
             cancellationToken: cancellationToken);
-        if (result.Health == InstallationHealth.Ready)
+        if (result.Health == InstallationHealth.Complete)
         {
             _log.Write("Prüfung abgeschlossen: Das installierte Pack ist vollständig.");
             return;
         }
-        // Only the Repairable state is repaired in place. Other states need the journaled update
+        // Only the Damaged state is repaired in place. Other states need the journaled update
         // path instead of mixing files from different versions.
-        if (result.Health != InstallationHealth.Repairable)
+        if (result.Health != InstallationHealth.Damaged)
         {
             throw new InvalidOperationException("Diese Installation benötigt ein reguläres Update; eine unjournalisierte Versionsmischung wird verweigert.");
         }
@@ -546,7 +546,7 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
             // Joining needs a current, verified pack, the exact game JAR of the server release, a
             // launcher that is new enough, and connection data. Each check blocks with its own
             // message.
-            if (current.Verification?.Health != InstallationHealth.Ready)
+            if (current.Verification?.Health != InstallationHealth.Complete)
             {
                 throw new InvalidOperationException("Direktbeitritt blockiert: Das isolierte Modpack ist nicht vollständig und aktuell.");
             }

@@ -263,7 +263,7 @@ public sealed class MainViewModel : ObservableObject
         ApplySnapshot(snapshot);
         // These exceptions end up in Error through RunAsync. The game is started only when the
         // pack is verified and the game build matches exactly.
-        if (snapshot.Verification?.Health != InstallationHealth.Verified)
+        if (snapshot.Verification?.Health != InstallationHealth.Complete)
         {
             throw new InvalidOperationException("Das Pack ist nach dem Update nicht vollständig.");
         }
