@@ -56,13 +56,15 @@ public static class LauncherUpdateVerifier
         try
         {
             key.ImportFromPem(publicKeyPem);
-            if (key.KeySize != 256) throw new InvalidDataException("Der Update-Schlüssel ist kein P-256-Schlüssel.");
-            return key;
         }
         catch (Exception exception) when (exception is ArgumentException or CryptographicException)
         {
             key.Dispose();
             throw new InvalidDataException("Der Update-Schlüssel ist kein gültiger öffentlicher ECDSA-Schlüssel.", exception);
         }
+
+        if (key.KeySize == 256) return key;
+        key.Dispose();
+        throw new InvalidDataException("Der Update-Schlüssel ist kein P-256-Schlüssel.");
     }
 }
