@@ -81,7 +81,8 @@ if (installed != target.PackVersion)
 var state = ReadState(paths);
 var verification = await InstallationVerifier.VerifyAsync(paths.Profile, target, state.InstalledPackVersion, state.ManagedPaths);
 Console.WriteLine($"Installiert: {state.InstalledPackVersion}, Zustand: {verification.Health}, Abweichungen: {verification.Differences.Count}.");
-var retention = RetentionPlanner.Preview(await ReadReleasesAsync(repository), target.PackVersion);
+manifests.Add(target);
+var retention = RetentionPlanner.Preview(manifests, target.PackVersion);
 Console.WriteLine($"Aufbewahrung: {retention.ReleasesToDelete.Count} Releases, {retention.BootstrapsToDelete.Count} Bootstraps, "
     + $"{retention.ObjectsToDelete.Count} Objekte würden gelöscht.");
 return 0;
