@@ -47,6 +47,23 @@ public sealed class LauncherCoordinatorTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshEstimatesTheBootstrapSizeWhenAManifestInTheChainIsMissing()
+    {
+        var first = await _workspace.PublishAsync();
+        _workspace.WriteSource(lua: "v2");
+        var second = await _workspace.PublishAsync();
+        _workspace.WriteSource(lua: "v3");
+        var third = await _workspace.PublishAsync();
+        Assert.Equal(first.PackVersion, third.Bootstrap.PackVersion);
+        File.Delete(Path.Combine(_workspace.Repository, "releases", second.PackVersion, "manifest.json"));
+
+        var snapshot = await Coordinator().RefreshAsync();
+
+        Assert.True(snapshot.OnlineMetadata);
+        Assert.Equal(third.Bootstrap.Size, snapshot.RequiredDownloadBytes);
+    }
+
+    [Fact]
     public async Task UpdateInstallsTheBootstrapThenAPatchChainAndRollbackReturnsToThePreviousRelease()
     {
         var first = await _workspace.PublishAsync();

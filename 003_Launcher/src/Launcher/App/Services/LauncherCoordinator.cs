@@ -352,10 +352,17 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
         // MiB and 60 MiB = 1.1 GiB.
         if (online && target.Bootstrap.PackVersion != target.PackVersion)
         {
-            var bootstrapChain = await FindPatchChainAsync(target, target.Bootstrap.PackVersion, cancellationToken);
-            if (bootstrapChain is not null)
+            try
             {
-                return target.Bootstrap.Size + bootstrapChain.Sum(manifest => manifest.Patch?.Size ?? 0);
+                var bootstrapChain = await FindPatchChainAsync(target, target.Bootstrap.PackVersion, cancellationToken);
+                if (bootstrapChain is not null)
+                {
+                    return target.Bootstrap.Size + bootstrapChain.Sum(manifest => manifest.Patch?.Size ?? 0);
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Write("Downloadplanung: Patchkette ab Bootstrap " + target.Bootstrap.PackVersion + " ist nicht ladbar: " + ex.Message);
             }
         }
         return target.Bootstrap.Size;
