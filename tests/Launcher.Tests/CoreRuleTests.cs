@@ -70,6 +70,8 @@ public sealed class CoreRuleTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             VerifiedDownload.GetAsync(new LocalRepositoryTransport(repository), "object", downloads, 8, wrong));
         Assert.Empty(Directory.EnumerateFileSystemEntries(downloads));
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            new LocalRepositoryTransport(repository).DownloadAsync("object", Path.Combine(downloads, "object.part"), 9));
         Assert.False(Hashing.FixedTimeEqualsHex(wrong, "zz"));
         Assert.True(Hashing.FixedTimeEqualsHex(wrong.ToUpperInvariant(), wrong));
     }

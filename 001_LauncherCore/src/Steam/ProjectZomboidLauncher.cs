@@ -16,7 +16,9 @@ namespace Launcher.Core.Steam;
 /// </summary>
 internal sealed class WindowsSteamClientRuntime : ISteamClientRuntime
 {
-    public bool IsRunning => Process.GetProcessesByName("steam").Any(process => !process.HasExited);
+    // Count, unlike Any, visits every process, so each one is disposed and no handle waits for
+    // finalization while sign-in is polled.
+    public bool IsRunning => Process.GetProcessesByName("steam").Count(process => { using (process) return !process.HasExited; }) > 0;
 
     public bool IsReady
     {

@@ -31,6 +31,13 @@ public sealed class LocalRepositoryTransport : IRepositoryWriter, IRepositoryRea
             resumeAt = 0;
         }
 
+        // A non-null expected size must match the source, so a truncated or altered object is
+        // refused before anything is appended.
+        if (expectedSize is { } size && input.Length != size)
+        {
+            throw new InvalidDataException("Repositoryobjekt hat eine unerwartete Größe: " + remotePath);
+        }
+
         input.Position = resumeAt;
         // Append mode keeps the already-transferred prefix; FileShare.None stops a second download
         // from writing into the same .part at the same time.
