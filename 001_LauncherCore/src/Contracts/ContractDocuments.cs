@@ -6,7 +6,7 @@ public sealed record PackManifest
     /// The initializer only applies when the JSON omits the property, but required makes omission
     /// fail deserialization, so every manifest must state SchemaVersion explicitly.
     /// </summary>
-    public required int SchemaVersion { get; init; } = 1;
+    public required int SchemaVersion { get; init; } = SchemaVersions.PackManifest;
     public required string PackVersion { get; init; }
     public required string ProjectZomboidVersion { get; init; }
     public required string ProjectZomboidJarSha256 { get; init; }
@@ -47,7 +47,7 @@ public sealed record ProviderDescriptor
 
 public sealed record ChannelDocument
 {
-    public required int SchemaVersion { get; init; } = 1;
+    public required int SchemaVersion { get; init; } = SchemaVersions.Channel;
     public required long Sequence { get; init; }
     public required string PackVersion { get; init; }
     public required string ManifestPath { get; init; }
@@ -62,7 +62,7 @@ public sealed record ChannelDocument
 
 public sealed record ConnectionDocument
 {
-    public required int SchemaVersion { get; init; } = 1;
+    public required int SchemaVersion { get; init; } = SchemaVersions.Connection;
     public required string PublicHost { get; init; }
     public string? LanFallbackHost { get; init; }
     public required int GamePort { get; init; }

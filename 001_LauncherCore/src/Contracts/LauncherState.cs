@@ -10,7 +10,7 @@ namespace Launcher.Core.Contracts;
 public sealed record LauncherState
 {
     /// <summary>Schema version; 1 for this shape.</summary>
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = SchemaVersions.LocalState;
 
     /// <summary>Pack version currently active, or <c>null</c> before the first apply.</summary>
     public string? InstalledPackVersion { get; init; }

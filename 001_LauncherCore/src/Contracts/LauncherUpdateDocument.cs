@@ -6,7 +6,7 @@ namespace Launcher.Core.Contracts;
 public sealed record LauncherUpdateDocument
 {
     /// <summary>Schema version; 1 for this shape.</summary>
-    public required int SchemaVersion { get; init; } = 1;
+    public required int SchemaVersion { get; init; } = SchemaVersions.LauncherUpdate;
 
     /// <summary>Strictly monotonic launcher build number.</summary>
     public required long BuildNumber { get; init; }

@@ -8,7 +8,7 @@ namespace Launcher.Core.Contracts;
 public sealed record ProviderSourceDocument
 {
     /// <summary>Provider document schema; 1 for this shape.</summary>
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = SchemaVersions.ProviderSources;
 
     /// <summary>Provider entries included in the pack.</summary>
     public IReadOnlyList<ProviderSourceEntry> Providers { get; init; } =

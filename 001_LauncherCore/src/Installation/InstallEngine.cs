@@ -183,7 +183,7 @@ public sealed class InstallEngine
         await RecoverIfNeededAsync(cancellationToken);
         // The length check runs after recovery, so a pending transaction is recovered even when
         // the chain is rejected.
-        if (chain.Count is < 1 or > 5)
+        if (chain.Count is < 1 or > PatchChainResolver.MaximumPatchStages)
         {
             throw new ArgumentOutOfRangeException(nameof(chain), "Eine Patchkette muss eine bis fünf Stufen enthalten.");
         }
@@ -375,7 +375,7 @@ public sealed class InstallEngine
 
         foreach (var difference in verification.Differences)
         {
-            if (difference.Kind is "Entfernen" or "Nicht verwaltet")
+            if (difference.Kind is InstallationVerifier.Remove or InstallationVerifier.Unmanaged)
             {
                 EnsureGameNotRunning();
                 var target = SafePaths.ResolveUnderRoot(paths.Profile, difference.RelativePath);

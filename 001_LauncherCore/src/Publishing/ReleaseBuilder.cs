@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using Launcher.Core.Contracts;
+using Launcher.Core.Installation;
 using Launcher.Core.IO;
 using static Launcher.Core.Contracts.DocumentValidation;
 
@@ -125,7 +126,7 @@ public static class ReleaseBuilder
             // 1,000,000 current bytes gives a threshold of 300,000, so 250,000 earlier plus 60,000
             // now triggers one.
             var createBootstrap = previous is null
-                || releasesSinceBootstrap >= 5
+                || releasesSinceBootstrap >= PatchChainResolver.MaximumPatchStages
                 || (cumulativeChangedBytes + changedBytes) >= (long)Math.Ceiling(currentBytes * 0.30m);
             BootstrapDescriptor bootstrap;
             string? releaseBootstrap = null;
@@ -154,7 +155,7 @@ public static class ReleaseBuilder
 
             var manifest = new PackManifest
             {
-                SchemaVersion = 1,
+                SchemaVersion = SchemaVersions.PackManifest,
                 PackVersion = packVersion,
                 PreviousPackVersion = previous?.PackVersion,
                 ProjectZomboidVersion = projectZomboidVersion,

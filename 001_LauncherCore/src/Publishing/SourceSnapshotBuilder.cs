@@ -61,7 +61,7 @@ public static partial class SourceSnapshotBuilder
             throw new InvalidDataException("DefaultPort, UDPPort und RCONPort müssen kollisionsfrei konfiguriert sein.");
         var connection = new ConnectionDocument
         {
-            SchemaVersion = 1,
+            SchemaVersion = SchemaVersions.Connection,
             PublicHost = settings.PublicHost, LanFallbackHost = settings.LanFallbackHost,
             GamePort = server.DefaultPort, SecondaryGamePort = server.UdpPort, QueryPort = server.DefaultPort,
             JoinPassword = server.JoinPassword

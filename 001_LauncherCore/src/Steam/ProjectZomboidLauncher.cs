@@ -157,7 +157,7 @@ public static class ProjectZomboidLauncher
             $"-Xmx{checked(validated.Performance.MemoryGiB * 1024)}m");
         // The CPU count is emitted only in manual mode and only when a count is present. A manual
         // mode without a count falls back to the JVM default.
-        if (string.Equals(validated.Performance.CpuMode, "manual", StringComparison.Ordinal)
+        if (string.Equals(validated.Performance.CpuMode, GamePerformanceSettingsPolicy.ManualCpuMode, StringComparison.Ordinal)
             && validated.Performance.CpuCount is int cpuCount)
         {
             // Only a non-default value is emitted; automatic mode remains JVM default.
@@ -179,8 +179,8 @@ public static class ProjectZomboidLauncher
         start.Environment.Remove("JDK_JAVA_OPTIONS");
         // These environment values let the game attach to the running Steam client under app
         // 108600, without a Steam-started launch.
-        start.Environment["SteamAppId"] = "108600";
-        start.Environment["SteamGameId"] = "108600";
+        start.Environment["SteamAppId"] = SteamLocator.AppId;
+        start.Environment["SteamGameId"] = SteamLocator.AppId;
         return start;
     }
 
@@ -188,7 +188,7 @@ public static class ProjectZomboidLauncher
         Process.Start(CreateLocalStartInfo()) ?? throw new InvalidOperationException("Steam konnte nicht gestartet werden.");
 
     public static ProcessStartInfo CreateLocalStartInfo() =>
-        new("steam://rungameid/108600") { UseShellExecute = true };
+        new($"steam://rungameid/{SteamLocator.AppId}") { UseShellExecute = true };
 
     public static bool IsManagedGameRunning(LauncherPaths paths)
     {

@@ -373,7 +373,7 @@ public sealed class MainViewModel : ObservableObject
     private GamePerformanceSettings CurrentPerformanceSettings() => new()
     {
         MemoryGiB = SelectedMemoryGiB,
-        CpuMode = SelectedCpuOption.Count.HasValue ? "manual" : "auto",
+        CpuMode = SelectedCpuOption.Count.HasValue ? GamePerformanceSettingsPolicy.ManualCpuMode : GamePerformanceSettingsPolicy.AutomaticCpuMode,
         CpuCount = SelectedCpuOption.Count
     };
 
