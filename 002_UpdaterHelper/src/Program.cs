@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Reflection;
 using Launcher.Core.Contracts;
 using Launcher.Core.IO;
@@ -21,14 +22,14 @@ internal static class Program
     {
         try
         {
-            var waitPid = long.Parse(Required(args, "--wait-pid"), System.Globalization.CultureInfo.InvariantCulture);
+            var waitPid = long.Parse(Required(args, "--wait-pid"), CultureInfo.InvariantCulture);
             var documentPath = Path.GetFullPath(Required(args, "--document"));
             var documentSignaturePath = Path.GetFullPath(Required(args, "--document-signature"));
             var packagePath = Path.GetFullPath(Required(args, "--package"));
             var packageSignaturePath = Path.GetFullPath(Required(args, "--package-signature"));
             var installDirectory = Path.GetFullPath(Required(args, "--install-directory")).TrimEnd(Path.DirectorySeparatorChar);
             var launcherExecutable = Required(args, "--launcher-executable");
-            var highestBuild = long.Parse(Required(args, "--highest-build"), System.Globalization.CultureInfo.InvariantCulture);
+            var highestBuild = long.Parse(Required(args, "--highest-build"), CultureInfo.InvariantCulture);
             if (waitPid == Environment.ProcessId) throw new ArgumentException("Updater darf nicht auf sich selbst warten.");
 
             // The launcher may still hold files in the install directory, so the swap waits for it

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Launcher.Core.Contracts;
 
 public sealed record PackManifest
@@ -41,7 +43,7 @@ public sealed record ProviderDescriptor
     /// Excluded from serialization so the joined display string never appears in the JSON; it is
     /// recomputed from ModIds, e.g. ["a","b"] gives "a; b".
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string ModIdDisplay => string.Join("; ", ModIds);
 }
 

@@ -22,8 +22,8 @@ public sealed record LauncherState
     public long HighestLauncherBuild { get; init; }
 
     /// <summary>Relative paths under the managed cache that belong to the active pack.</summary>
-    public IReadOnlyList<string> ManagedPaths { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> ManagedPaths { get; init; } = Array.Empty<string>();
 
     /// <summary>Last successful activation or verification time in UTC.</summary>
-    public System.DateTimeOffset? LastVerifiedAtUtc { get; init; }
+    public DateTimeOffset? LastVerifiedAtUtc { get; init; }
 }

@@ -27,5 +27,5 @@ public sealed record LauncherUpdateDocument
     public required long MinimumUpdaterBuild { get; init; }
 
     /// <summary>Publication timestamp in UTC.</summary>
-    public required System.DateTimeOffset PublishedAtUtc { get; init; }
+    public required DateTimeOffset PublishedAtUtc { get; init; }
 }

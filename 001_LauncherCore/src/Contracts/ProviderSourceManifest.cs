@@ -12,7 +12,7 @@ public sealed record ProviderSourceDocument
 
     /// <summary>Provider entries included in the pack.</summary>
     public IReadOnlyList<ProviderSourceEntry> Providers { get; init; } =
-        System.Array.Empty<ProviderSourceEntry>();
+        Array.Empty<ProviderSourceEntry>();
 }
 
 /// <summary>One optional provider folder shipped as an ordinary candidate file.</summary>

@@ -95,11 +95,11 @@ public static class ReleaseBuilder
                 .Select(file => file.RelativePath).Order(StringComparer.Ordinal).ToArray() ?? Array.Empty<string>();
             // Removed files count toward changed bytes at their old size, so a release that only
             // deletes still moves toward the bootstrap threshold.
-            var changedBytes = candidate.Sum(file => (long)file.Entry.Size)
+            var changedBytes = candidate.Sum(file => file.Entry.Size)
                 + (previous?.Files.Where(file => !currentPaths.Contains(file.RelativePath)).Sum(file => file.Size) ?? 0L);
             // Clamped to at least one so an empty pack still yields a positive threshold and a new
             // bootstrap is triggered by any change.
-            var currentBytes = Math.Max(1L, entries.Sum(static file => (long)file.Size));
+            var currentBytes = Math.Max(1L, entries.Sum(static file => file.Size));
             PatchDescriptor? patch = null;
             if (previous is not null)
             {
@@ -150,7 +150,7 @@ public static class ReleaseBuilder
             {
                 // Without a previous manifest the branch above always builds, so this reuses the
                 // bootstrap the previous release pointed to.
-                bootstrap = previous!.Bootstrap!;
+                bootstrap = previous!.Bootstrap;
             }
 
             var manifest = new PackManifest

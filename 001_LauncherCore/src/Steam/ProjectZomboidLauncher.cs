@@ -456,7 +456,7 @@ public static class ProjectZomboidLauncher
             // as unreachable.
             IPAddress? address = (await Dns.GetHostAddressesAsync(host, timeoutCts.Token))
                 .FirstOrDefault(candidate => candidate.AddressFamily is
-                    System.Net.Sockets.AddressFamily.InterNetwork or System.Net.Sockets.AddressFamily.InterNetworkV6);
+                    AddressFamily.InterNetwork or AddressFamily.InterNetworkV6);
             if (address is null) return false;
             using var client = new UdpClient(address.AddressFamily);
             // This is an A2S_INFO request. Any reply whose first four bytes are 0xFF is accepted

@@ -1,3 +1,4 @@
+using System.Text;
 using Launcher.Core.IO;
 
 namespace Launcher.Core.Updating;
@@ -16,7 +17,7 @@ public static class AtomicApplicationUpdater
         // The backup name comes from a hash of the normalized install path. Repeated updates of
         // one installation therefore reuse a single backup slot, and other installations under the
         // same parent never collide with it.
-        var token = Hashing.Sha256Bytes(System.Text.Encoding.UTF8.GetBytes(installDirectory))[..12];
+        var token = Hashing.Sha256Bytes(Encoding.UTF8.GetBytes(installDirectory))[..12];
         var staging = Path.Combine(parent, ".velrora-launcher-update-" + Guid.NewGuid().ToString("N"));
         var backup = Path.Combine(parent, ".velrora-launcher-previous-" + token);
         // Staging sits beside the installation, on the same volume, so the later Directory.Move

@@ -271,14 +271,13 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
         {
             // When the target is itself the bootstrap release, its manifest is reused instead of
             // downloaded again.
-            var bootstrap = string.Equals(target.Bootstrap.PackVersion, target.PackVersion, StringComparison.Ordinal)
+            var baseline = string.Equals(target.Bootstrap.PackVersion, target.PackVersion, StringComparison.Ordinal)
                 ? target
                 : await DownloadManifestAsync(
                     $"releases/{target.Bootstrap.PackVersion}/manifest.json",
                     expectedHash: null,
                     target.Bootstrap.PackVersion,
                     cancellationToken);
-            var baseline = bootstrap;
             IReadOnlyList<PackManifest>? bootstrapChain = null;
             if (!string.Equals(baseline.PackVersion, target.PackVersion, StringComparison.Ordinal))
             {
@@ -479,7 +478,7 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
     {
         // The file name is the hash of the version string, so any version text maps to a valid and
         // collision-resistant file name.
-        var fileName = Hashing.Sha256Bytes(System.Text.Encoding.UTF8.GetBytes(version)) + ".json";
+        var fileName = Hashing.Sha256Bytes(Encoding.UTF8.GetBytes(version)) + ".json";
         return Path.Combine(_paths.Cache, "manifest-" + fileName);
     }
 
