@@ -133,8 +133,7 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
                 await JsonFiles.WriteAtomicAsync(_paths.StateFile, state, cancellationToken);
             }
 
-
-                _log.Write($"Online-Metadaten geladen: Pack {channel.PackVersion}, Sequenz {channel.Sequence}.");
+            _log.Write($"Online-Metadaten geladen: Pack {channel.PackVersion}, Sequenz {channel.Sequence}.");
         }
         catch (Exception ex)
         {
@@ -680,9 +679,9 @@ public sealed class LauncherCoordinator : ILauncherCoordinator
 
             await Task.Run(() =>
             {
-                    ZipFile.CreateFromDirectory(staging, temporaryArchive,
-                        CompressionLevel.Optimal, includeBaseDirectory: false);
-                }, cancellationToken);
+                ZipFile.CreateFromDirectory(staging, temporaryArchive,
+                    CompressionLevel.Optimal, includeBaseDirectory: false);
+            }, cancellationToken);
             File.Move(temporaryArchive, destination, true);
         }
         finally
